@@ -162,7 +162,7 @@ namespace QuavoVel
             // EPBatchFacility.xml is expected beside the executable, not in the working directory.
             DirectoryInfo dir = new FileInfo(Assembly.GetEntryAssembly().Location).Directory;
             string directory = dir.ToString();
-            configurationPath = directory + "\\" + "EPBatchFacility.xml";
+            configurationPath = Path.Combine(directory, "EPBatchFacility.xml");
         }
 
         private int GetStatus()
