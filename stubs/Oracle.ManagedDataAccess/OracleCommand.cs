@@ -1,0 +1,32 @@
+// Stand-in for the Oracle database: runs the command's SQL on SQLite as it is.
+using Microsoft.Data.Sqlite;
+
+namespace Oracle.ManagedDataAccess.Client
+{
+    public class OracleCommand
+    {
+        readonly SqliteCommand command;
+
+        internal OracleCommand(SqliteCommand command)
+        {
+            this.command = command;
+        }
+
+        public string CommandText
+        {
+            get
+            {
+                return command.CommandText;
+            }
+            set
+            {
+                command.CommandText = value;
+            }
+        }
+
+        public OracleDataReader ExecuteReader()
+        {
+            return new OracleDataReader(command.ExecuteReader());
+        }
+    }
+}
