@@ -17,7 +17,6 @@ namespace QuavoVel.Tests
 
         readonly string workDirectory = Directory.CreateTempSubdirectory("restart-status").FullName;
 
-
         // Rows are "PROCNAME|PROCID|INFOID|INFOTEXT" separated by ';', with LIVE and DEAD standing
         // for a running process id and one that cannot be alive.
         [Theory]
