@@ -301,9 +301,9 @@ namespace QuavoVel
 
         private void PopulateProcTrack(OracleConnection dbConnection)
         {
-            OracleCommand dbCommand = dbConnection.CreateCommand();
+            using OracleCommand dbCommand = dbConnection.CreateCommand();
             dbCommand.CommandText = "SELECT PROCNAME, PROCID, INFOTEXT, INFOID FROM PF_SYS_PROCTRACK";
-            OracleDataReader reader = dbCommand.ExecuteReader();
+            using OracleDataReader reader = dbCommand.ExecuteReader();
             string command = string.Empty;
             string infoText = string.Empty;
             string infoId = string.Empty;

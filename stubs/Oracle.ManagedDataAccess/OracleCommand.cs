@@ -3,7 +3,7 @@ using Microsoft.Data.Sqlite;
 
 namespace Oracle.ManagedDataAccess.Client
 {
-    public class OracleCommand
+    public class OracleCommand : System.IDisposable
     {
         readonly SqliteCommand command;
 
@@ -27,6 +27,11 @@ namespace Oracle.ManagedDataAccess.Client
         public OracleDataReader ExecuteReader()
         {
             return new OracleDataReader(command.ExecuteReader());
+        }
+
+        public void Dispose()
+        {
+            command.Dispose();
         }
     }
 }

@@ -3,7 +3,7 @@ using Microsoft.Data.Sqlite;
 
 namespace Oracle.ManagedDataAccess.Client
 {
-    public class OracleDataReader
+    public class OracleDataReader : System.IDisposable
     {
         readonly SqliteDataReader reader;
 
@@ -28,6 +28,11 @@ namespace Oracle.ManagedDataAccess.Client
         public void Close()
         {
             reader.Close();
+        }
+
+        public void Dispose()
+        {
+            reader.Dispose();
         }
     }
 }
