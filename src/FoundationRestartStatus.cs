@@ -197,7 +197,7 @@ namespace QuavoVel
                         {
                             // A process id is treated as live if GetProcessById does not throw.
                             // Any exception, such as no such process, counts as not running.
-                            Process procInfo = Process.GetProcessById(procId);
+                            Process.GetProcessById(procId);
                             procStillRuning = true;
                         }
                         catch
@@ -263,7 +263,7 @@ namespace QuavoVel
                         //Check if process is currently running
                         try
                         {
-                            Process procInfo = Process.GetProcessById(procId);
+                            Process.GetProcessById(procId);
                             // The first blocking entry found ends the scan, whether it is live or
                             // needs restart.
                             status = (int)ReturnCode.BLOCKING_COMMAND_RUNNING;
@@ -338,7 +338,7 @@ namespace QuavoVel
 
                         if (int.TryParse(item, out result))
                         {
-                            procId = System.Convert.ToInt32(item);
+                            procId = result;
                             break;
                         }
                     }
